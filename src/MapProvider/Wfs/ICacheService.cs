@@ -1,0 +1,9 @@
+using System.Xml;
+
+namespace Dorveren.GIS.OGC
+{
+	public interface ICacheService
+	{
+		void LoadAndCacheXmlDocument(OgcClient ogcClient, string url, XmlDocument doc);
+	}
+}
