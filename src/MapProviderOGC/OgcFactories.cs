@@ -5,8 +5,6 @@ using System.Xml;
 
 namespace Dorveren.GIS.OGC.Wfs
 {
-    using Dorveren.GIS.LibraryAdapter;
-
     using System.Diagnostics.CodeAnalysis;
 
     // ReSharper disable once InconsistentNaming

@@ -320,9 +320,10 @@ namespace Dorveren.GIS.OGC.Wms
 			int top = 10;
 			Brush textBrush = new SolidBrush(Color.Black);
 			var textFont = new Font(new FontFamily("Arial"), 10f, FontStyle.Regular);
-			for (int j = 0; j < matchedLayers.Count(); j++)
+			WmsServerLayer[] legendLayers = matchedLayers.Where(l => null != l.Style && null != l.Style.LegendUrl).ToArray();
+			for (int j = 0; j < legendLayers.Length; j++)
 			{
-				string s = matchedLayers[j].Title;
+				string s = legendLayers[j].Title;
 				Image layerImage = legendImages[j];
 				graphics.DrawImage(layerImage, new Point(10, top));
 				graphics.DrawString(s, textFont, textBrush, 10 + Math.Max(28, layerImage.Width), top);

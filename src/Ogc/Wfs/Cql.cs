@@ -10,7 +10,7 @@ namespace Dorveren.GIS.OGC.Wfs
     internal class LiteralFilter100 : OgcFilterBase
     {
         internal LiteralFilter100(string value)
-            : base(value)
+            : base(new[] { value })
         {
         }
 
@@ -28,7 +28,7 @@ namespace Dorveren.GIS.OGC.Wfs
     internal class PropertyFeatureFilter100 : OgcFilterBase
     {
         internal PropertyFeatureFilter100(string value)
-            : base(value)
+            : base(new[] { value })
         {
         }
 
@@ -43,7 +43,7 @@ namespace Dorveren.GIS.OGC.Wfs
     internal class PropertyFilter100 : OgcFilterBase
     {
         internal PropertyFilter100(string value)
-            : base(value)
+            : base(new[] { value })
         {
         }
 
@@ -59,7 +59,7 @@ namespace Dorveren.GIS.OGC.Wfs
         protected readonly IFilter RightOp;
 
         internal PropertyIsOpFilter100(string op, IFilter leftOp, IFilter rightOp)
-            : base(op)
+            : base(new[] { op })
         {
             LeftOp = leftOp;
             RightOp = rightOp;
@@ -156,8 +156,8 @@ namespace Dorveren.GIS.OGC.Wfs
         protected override void ToXml(XmlWriter xw)
         {
             xw.WriteStartElement(Args[0], OGC);
-            xw.WriteAttributeString("wildCard", "%25");
-            xw.WriteAttributeString("singleChar", "%23");
+            xw.WriteAttributeString("wildCard", "%");
+            xw.WriteAttributeString("singleChar", "#");
             xw.WriteAttributeString("escapeChar", "!");
             xw.WriteAttributeString("escape", "!");
             LeftOp.Encode(xw);
@@ -169,7 +169,7 @@ namespace Dorveren.GIS.OGC.Wfs
     internal class FeatureIdFilter100 : OgcFilterBase
     {
         internal FeatureIdFilter100(string id)
-            : base(id)
+            : base(new[] { id })
         {
         }
 
@@ -184,7 +184,7 @@ namespace Dorveren.GIS.OGC.Wfs
     internal class PropertyIsNullFilter100 : OgcFilterBase
     {
         internal PropertyIsNullFilter100(string id)
-            : base(id)
+            : base(new[] { id })
         {
         }
 

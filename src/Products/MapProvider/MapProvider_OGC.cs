@@ -8,15 +8,14 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Xml;
-using GeoAPI.Geometries;
+using IGeometry = NetTopologySuite.Geometries.Geometry;
 using Welririx.GIS.MapProvider;
 using NetTopologySuite.Geometries;
 using Dorveren.GIS.OGC;
 using Dorveren.GIS.OGC.Wfs;
-using Dorveren.GIS.OGC.Wfs.WfsFilterFactoryFactory;
+using WfsFilterFactory = Dorveren.GIS.OGC.Wfs.WfsFilterFactoryFactory.WfsFilterFactory;
 using Dorveren.GIS.OGC.Wms;
 using MapProviderOgc;
-using ILinearRing = GeoAPI.Geometries.ILinearRing;
 using WmsServerLayer = Dorveren.GIS.OGC.Wms.WmsClient.WmsServerLayer;
 using WmsMapInfo = Dorveren.GIS.OGC.Wms.WmsClient.WmsMapInfo;
 using WfsFeatureInfo = Dorveren.GIS.OGC.Wfs.WfsClient.WfsFeatureInfo;
@@ -178,6 +177,10 @@ namespace Welririx.GIS
                 if (!_cache.IsLoaded)
                 {
                     mapResult += LoadAndCacheCapabilities();
+                }
+                else
+                {
+                    SetupServices();
                 }
             }
 
@@ -739,6 +742,18 @@ namespace Welririx.GIS
 #region LoadAndCacheCapabilities
 
         /// <summary>
+        /// Create and initialize the WMS and WFS clients.
+        /// </summary>
+        private void SetupServices()
+        {
+            _cache.WmsHelper = new WmsClient(_serverConfig.WMS, 300000, _cache.Credentials) { Dialect = _serverConfig.Dialect };
+            _cache.WmsHelper.Initialize(_serverConfig.WMSVersion);
+
+            _cache.WfsHelper = new WfsClient(_serverConfig.WFS, 300000, _cache.Credentials) {Dialect = _serverConfig.Dialect, WfsLatLon = _serverConfig.WFSLatLon};
+            _cache.WfsHelper.Initialize(_serverConfig.WFSVersion);
+        }
+
+        /// <summary>
         /// Load and cache OGC capability file.
         /// </summary>
         /// <returns>Returns any warnings.</returns>
@@ -746,12 +761,7 @@ namespace Welririx.GIS
         {
             MapResult mapResult = new MapResult();
 
-            // Setup Services
-            _cache.WmsHelper = new WmsClient(_serverConfig.WMS, 300000, _cache.Credentials) { Dialect = _serverConfig.Dialect };
-            _cache.WmsHelper.Initialize(_serverConfig.WMSVersion);
-
-            _cache.WfsHelper = new WfsClient(_serverConfig.WFS, 300000, _cache.Credentials) {Dialect = _serverConfig.Dialect, WfsLatLon = _serverConfig.WFSLatLon};
-            _cache.WfsHelper.Initialize(_serverConfig.WFSVersion);
+            SetupServices();
 
             _cache.Srs = _serverConfig.Srs ?? _cache.WfsHelper.GetValue("SRS").Split(",".ToCharArray(), 2)[0];
             
@@ -763,7 +773,7 @@ namespace Welririx.GIS
             _cache.FullExtent.IncludePoints(extentPoints.ToList());
 
             _cache.BufferSpatialOperators = _cache.WfsHelper.GetValue("SpatialOps").Split(',');
-            _cache.FeatureTypes.AddRange(_cache.WfsHelper.GetValue("FeatureTypeName").Split(','));
+            _cache.FeatureTypes = new List<string>(_cache.WfsHelper.GetValue("FeatureTypeName").Split(','));
 
             // Cache OGC Service information
             _cache.Save(OGCCacheFile);

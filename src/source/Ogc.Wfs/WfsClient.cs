@@ -15,7 +15,7 @@ using System.Xml.Serialization;
 namespace Dorveren.GIS.OGC.Wfs
 {
 	using MapProviderOgc.Properties;
-	using GeoAPI.Geometries;
+	using IGeometry = NetTopologySuite.Geometries.Geometry;
 	using NetTopologySuite.Geometries;
 	using NetTopologySuite.Operation.Buffer;
 

@@ -64,9 +64,9 @@ namespace Dorveren.GIS.OGC.Wfs
                     if (HasFeature("BETWEEN")) return factory.PropertyIsBetweenFilter(ast.Ops[2].Token.Value, ast.Ops[1].Token.Value, ast.Ops[0].Token.Value); // IFilter
                     else // pname between v1 and v2; (pname >= v1 and pname <= v2)
                     {
-                        var rh = Parse(factory, ast.Ops[2]); // IFilter, right hand arg
+                        rh = Parse(factory, ast.Ops[2]); // IFilter, right hand arg
                         var mh = Parse(factory, ast.Ops[1]); // IFilter, middle arg
-                        var lh = Parse(factory, ast.Ops[0]); // IFilter, left hand arg
+                        lh = Parse(factory, ast.Ops[0]); // IFilter, left hand arg
                         var lhBtwn = factory.PropertyIsGreaterThanOrEqualToFilter( new[] { rh, mh } ); // IFilter - property is >= middle
                         var rhBtwn = factory.PropertyIsLessThanOrEqualToFilter( new[] { rh, lh } ); // IFilter - property is <= left
 
