@@ -30,13 +30,6 @@ namespace MapProviderOgc.Tests
             return new ServerConfig_OGC(file);
         }
 
-        private static WfsClient Wfs(string version)
-        {
-            var wfs = new WfsClient(Local.Url, 10000, null);
-            wfs.Initialize(version);
-            return wfs;
-        }
-
         [Fact]
         public void BeginQueryJoinsTheUrlAndLeavesOutKeysItHas()
         {
@@ -85,20 +78,20 @@ namespace MapProviderOgc.Tests
         [InlineData("<gml:Polygon><gml:outerBoundaryIs><gml:LinearRing><gml:coordinates>1,2 3,2 3,4 1,2</gml:coordinates></gml:LinearRing></gml:outerBoundaryIs></gml:Polygon>", "POLYGON ((1 2, 3 2, 3 4, 1 2))")]
         public void GetGeometryReadsEachGeometryType(string gml, string wkt)
         {
-            Assert.Equal(wkt, Wfs("1.0.0").GetGeometry(gml.Insert(gml.IndexOf('>'), " xmlns:gml=\"http://www.opengis.net/gml\"")).ToText());
+            Assert.Equal(wkt, Local.WfsClient("1.0.0").GetGeometry(gml.Insert(gml.IndexOf('>'), " xmlns:gml=\"http://www.opengis.net/gml\"")).ToText());
         }
 
         [Fact]
         public void GetGeometryRefusesAnUnknownType()
         {
-            var error = Assert.Throws<ApplicationException>(() => Wfs("1.0.0").GetGeometry("<gml:Ring xmlns:gml=\"http://www.opengis.net/gml\"><gml:pos>1 2</gml:pos></gml:Ring>"));
+            var error = Assert.Throws<ApplicationException>(() => Local.WfsClient("1.0.0").GetGeometry("<gml:Ring xmlns:gml=\"http://www.opengis.net/gml\"><gml:pos>1 2</gml:pos></gml:Ring>"));
             Assert.Equal("Unknown Geometry Type: {http://www.opengis.net/gml}Ring", error.Message);
         }
 
         [Fact]
         public void ExceptionReportsBecomeNestedApplicationExceptions()
         {
-            WfsClient wfs = Wfs("1.1.0");
+            WfsClient wfs = Local.WfsClient("1.1.0");
             const string ogc = "<ServiceExceptionReport xmlns=\"http://www.opengis.net/ogc\"><ServiceException code=\"InvalidParameterValue\">bad filter</ServiceException></ServiceExceptionReport>";
             const string ows = "<ows:ExceptionReport xmlns:ows=\"http://www.opengis.net/ows\"><ows:Exception exceptionCode=\"NoApplicableCode\">"
                                + "<ows:ExceptionText>one</ows:ExceptionText><ows:ExceptionText>two</ows:ExceptionText></ows:Exception></ows:ExceptionReport>";

@@ -118,7 +118,7 @@ namespace MapProviderOgc.Tests
         [InlineData("1.1.0")]
         public void GetFeaturesAnswersEachQueryType(string wfsVersion)
         {
-            using (var provider = Local.Wfs(wfsVersion))
+            using (var provider = Local.Provider(string.Format("wfsversion=\"{0}\" wfslatlon=\"{1}\"", wfsVersion, wfsVersion == "1.1.0" ? 1 : 0)))
             {
                 MapQuery result;
                 Assert.Equal(new[] { "Oak Lot", "Oak Park" }, Local.Names(provider, Queries.Extents, out result));

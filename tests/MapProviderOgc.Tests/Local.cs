@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Dorveren.GIS.OGC.Wfs;
 using Welririx.GIS;
 using Welririx.GIS.MapProvider;
 using Xunit;
@@ -40,9 +41,11 @@ namespace MapProviderOgc.Tests
             return provider;
         }
 
-        public static MapProvider_OGC Wfs(string version)
+        public static WfsClient WfsClient(string version)
         {
-            return Provider(string.Format("wfsversion=\"{0}\" wfslatlon=\"{1}\"", version, version == "1.1.0" ? 1 : 0));
+            var wfs = new WfsClient(Url, 10000, null);
+            wfs.Initialize(version);
+            return wfs;
         }
 
         /// <summary>

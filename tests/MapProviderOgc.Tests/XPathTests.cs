@@ -14,13 +14,6 @@ namespace MapProviderOgc.Tests
     {
         private const string Extents = "-100.000000,40.000000,-99.950000,40.050000,-99.990000,40.010000,-99.960000,40.040000";
 
-        private static WfsClient Wfs(string version)
-        {
-            var wfs = new WfsClient(Local.Url, 10000, null);
-            wfs.Initialize(version);
-            return wfs;
-        }
-
         private static WmsClient Wms(string version)
         {
             var wms = new WmsClient(Local.Url, 10000, null);
@@ -28,17 +21,17 @@ namespace MapProviderOgc.Tests
             return wms;
         }
 
-        private static double[] Bounds(WfsClient wfs, string response)
+        private static WfsClient.WfsFeatureInfo FeatureInfo(WfsClient wfs, string response)
         {
             var doc = new XmlDocument();
             doc.LoadXml(response);
-            return wfs.GetFeatureInfo(doc).Bounds;
+            return wfs.GetFeatureInfo(doc);
         }
 
         [Fact]
         public void Wfs100()
         {
-            WfsClient wfs = Wfs("1.0.0");
+            WfsClient wfs = Local.WfsClient("1.0.0");
             Assert.Equal("1.0.0", wfs.WfsVersion);
             Assert.Equal("parcels,hydrants", wfs.GetValue("FeatureTypeName"));
             Assert.Equal("EPSG:4326,EPSG:4326", wfs.GetValue("SRS"));
@@ -47,11 +40,9 @@ namespace MapProviderOgc.Tests
             Assert.Equal("LessThan,GreaterThan,LessThanEqualTo,GreaterThanEqualTo,EqualTo,NotEqualTo,Like,Between", wfs.GetValue("ComparisonOps"));
             Assert.Equal(Local.Url, wfs.GetValue("GetFeature/Post"));
 
-            var info = new XmlDocument();
-            info.LoadXml("<wfs:FeatureCollection xmlns:wfs=\"http://www.opengis.net/wfs\" xmlns:gml=\"http://www.opengis.net/gml\" xmlns:ms=\"urn:ms\">"
+            var features = FeatureInfo(wfs, "<wfs:FeatureCollection xmlns:wfs=\"http://www.opengis.net/wfs\" xmlns:gml=\"http://www.opengis.net/gml\" xmlns:ms=\"urn:ms\">"
                          + "<gml:boundedBy><gml:Box><gml:coordinates>1,2 3,4</gml:coordinates></gml:Box></gml:boundedBy>"
                          + "<gml:featureMember><ms:parcels fid=\"parcels.1\"><ms:name>Oak Lot</ms:name></ms:parcels></gml:featureMember></wfs:FeatureCollection>");
-            var features = wfs.GetFeatureInfo(info);
             Assert.Equal(new double[] { 1, 2, 3, 4 }, features.Bounds);
             Assert.Equal(new[] { "fid=parcels.1", "ms:name=Oak Lot" }, features.Features.Single().Select(f => f.Key + "=" + f.Value));
         }
@@ -59,7 +50,7 @@ namespace MapProviderOgc.Tests
         [Fact]
         public void Wfs110()
         {
-            WfsClient wfs = Wfs("1.1.0");
+            WfsClient wfs = Local.WfsClient("1.1.0");
             Assert.Equal("1.1.0", wfs.WfsVersion);
             Assert.Equal("MapProviderOgc local server", wfs.GetValue("Service/Title"));
             Assert.Equal("EPSG:4326,EPSG:4326", wfs.GetValue("SRS"));
@@ -67,8 +58,8 @@ namespace MapProviderOgc.Tests
             Assert.Equal("Equals,Disjoint,Touches,Within,Overlaps,Crosses,Intersects,Contains,DWithin,Beyond,BBOX", wfs.GetValue("SpatialOps"));
             Assert.Equal(Local.Url, wfs.GetValue("GetFeature/Post"));
             Assert.Equal(Local.Url, wfs.GetValue("POSTXML"));
-            Assert.Equal(new double[] { 1, 2, 3, 4 }, Bounds(wfs, "<wfs:FeatureCollection xmlns:wfs=\"http://www.opengis.net/wfs\" xmlns:gml=\"http://www.opengis.net/gml\">"
-                + "<gml:boundedBy><gml:Envelope><gml:lowerCorner>1 2</gml:lowerCorner><gml:upperCorner>3 4</gml:upperCorner></gml:Envelope></gml:boundedBy></wfs:FeatureCollection>"));
+            Assert.Equal(new double[] { 1, 2, 3, 4 }, FeatureInfo(wfs, "<wfs:FeatureCollection xmlns:wfs=\"http://www.opengis.net/wfs\" xmlns:gml=\"http://www.opengis.net/gml\">"
+                + "<gml:boundedBy><gml:Envelope><gml:lowerCorner>1 2</gml:lowerCorner><gml:upperCorner>3 4</gml:upperCorner></gml:Envelope></gml:boundedBy></wfs:FeatureCollection>").Bounds);
         }
 
         [Fact]

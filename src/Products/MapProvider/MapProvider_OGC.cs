@@ -742,18 +742,6 @@ namespace Welririx.GIS
 #region LoadAndCacheCapabilities
 
         /// <summary>
-        /// Create and initialize the WMS and WFS clients.
-        /// </summary>
-        private void SetupServices()
-        {
-            _cache.WmsHelper = new WmsClient(_serverConfig.WMS, 300000, _cache.Credentials) { Dialect = _serverConfig.Dialect };
-            _cache.WmsHelper.Initialize(_serverConfig.WMSVersion);
-
-            _cache.WfsHelper = new WfsClient(_serverConfig.WFS, 300000, _cache.Credentials) {Dialect = _serverConfig.Dialect, WfsLatLon = _serverConfig.WFSLatLon};
-            _cache.WfsHelper.Initialize(_serverConfig.WFSVersion);
-        }
-
-        /// <summary>
         /// Load and cache OGC capability file.
         /// </summary>
         /// <returns>Returns any warnings.</returns>
@@ -761,6 +749,7 @@ namespace Welririx.GIS
         {
             MapResult mapResult = new MapResult();
 
+            // Setup Services
             SetupServices();
 
             _cache.Srs = _serverConfig.Srs ?? _cache.WfsHelper.GetValue("SRS").Split(",".ToCharArray(), 2)[0];
@@ -778,6 +767,18 @@ namespace Welririx.GIS
             // Cache OGC Service information
             _cache.Save(OGCCacheFile);
             return mapResult;
+        }
+
+        /// <summary>
+        /// Create and initialize the WMS and WFS clients.
+        /// </summary>
+        private void SetupServices()
+        {
+            _cache.WmsHelper = new WmsClient(_serverConfig.WMS, 300000, _cache.Credentials) { Dialect = _serverConfig.Dialect };
+            _cache.WmsHelper.Initialize(_serverConfig.WMSVersion);
+
+            _cache.WfsHelper = new WfsClient(_serverConfig.WFS, 300000, _cache.Credentials) {Dialect = _serverConfig.Dialect, WfsLatLon = _serverConfig.WFSLatLon};
+            _cache.WfsHelper.Initialize(_serverConfig.WFSVersion);
         }
 #endregion
 
