@@ -14,6 +14,17 @@ namespace Welririx.GIS.MapProvider
 
     public enum MapFieldType { Unknown, Feature }
 
+    internal static class XmlEnum
+    {
+        /// <summary>
+        /// The enum member an attribute names; Unknown when it is missing.
+        /// </summary>
+        internal static T Parse<T>(XElement e, string name)
+        {
+            return (T)Enum.Parse(typeof(T), (string)e.Attribute(name) ?? "Unknown");
+        }
+    }
+
     public class MapResult
     {
         public List<string> Messages = new List<string>();
@@ -154,7 +165,7 @@ namespace Welririx.GIS.MapProvider
             return new MapField
             {
                 Name = (string)e.Attribute("Name"),
-                FieldType = (MapFieldType)Enum.Parse(typeof(MapFieldType), (string)e.Attribute("FieldType") ?? "Unknown"),
+                FieldType = XmlEnum.Parse<MapFieldType>(e, "FieldType"),
                 FieldValue = points.Any() ? (object)points : e.Value
             };
         }
@@ -206,12 +217,12 @@ namespace Welririx.GIS.MapProvider
             FeatureFilters = e.Elements("FeatureFilters").Elements("Field").Select(MapField.FromXElement).ToList();
             Overlays = e.Elements("Overlays").Elements("Overlay").Select(o => new MapOverlay
             {
-                FeatureType = (MapFeatureType)Enum.Parse(typeof(MapFeatureType), (string)o.Attribute("FeatureType") ?? "Unknown"),
+                FeatureType = XmlEnum.Parse<MapFeatureType>(o, "FeatureType"),
                 Points = o.Elements("Point").Select(MapPoint.FromXElement).ToList()
             }).ToList();
             ResultFeatures = e.Elements("ResultFeatures").Elements("Feature").Select(f => new MapFeature
             {
-                FeatureType = (MapFeatureType)Enum.Parse(typeof(MapFeatureType), (string)f.Attribute("FeatureType") ?? "Unknown"),
+                FeatureType = XmlEnum.Parse<MapFeatureType>(f, "FeatureType"),
                 Layer = (string)f.Attribute("Layer"),
                 Fields = f.Elements("Field").Select(MapField.FromXElement).ToList()
             }).ToList();
