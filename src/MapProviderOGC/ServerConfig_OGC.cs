@@ -99,9 +99,9 @@ namespace Welririx.GIS
         {
             if (string.IsNullOrWhiteSpace(domain))
             {
-                string[] userParts = uid.Split("\\".ToCharArray(), 1);
-                domain = (2 == userParts.Length) ? userParts[1] : "";
-                uid = userParts[0];
+                string[] userParts = uid.Split("\\".ToCharArray(), 2);
+                domain = (2 == userParts.Length) ? userParts[0] : "";
+                uid = userParts[userParts.Length - 1];
             }
             return new NetworkCredential(uid, pwd, domain);
         }

@@ -53,6 +53,9 @@ namespace MapProviderOgc.Tests
             var credential = (NetworkCredential)config.Credentials;
             Assert.Equal(new[] { "bob", "s3cret", "corp" }, new[] { credential.UserName, credential.Password, credential.Domain });
 
+            credential = (NetworkCredential)Config("<Service wms=\"m\" wfs=\"f\" wfslatlon=\"0\" user=\"corp\\bob\" pw=\"\"/>").Credentials;
+            Assert.Equal(new[] { "bob", "corp" }, new[] { credential.UserName, credential.Domain });
+
             Assert.Throws<ApplicationException>(() => Config("<Service wfs=\"f\" wfslatlon=\"0\"/>"));
         }
 
@@ -74,6 +77,9 @@ namespace MapProviderOgc.Tests
         [InlineData("<gml:Point><gml:pos>1 2</gml:pos></gml:Point>", "POINT (1 2)")]
         [InlineData("<gml:Point><gml:coord><gml:X>1</gml:X><gml:Y>2</gml:Y></gml:coord></gml:Point>", "POINT (1 2)")]
         [InlineData("<gml:LineString><gml:posList>1 2 3 4</gml:posList></gml:LineString>", "LINESTRING (1 2, 3 4)")]
+        [InlineData("<gml:Curve><gml:segments><gml:LineStringSegment><gml:posList>1 2 3 4</gml:posList></gml:LineStringSegment></gml:segments></gml:Curve>", "LINESTRING (1 2, 3 4)")]
+        [InlineData("<gml:CompositeCurve><gml:curveMember><gml:LineString><gml:posList>1 2 3 4</gml:posList></gml:LineString></gml:curveMember>"
+                    + "<gml:curveMember><gml:LineString><gml:posList>3 4 5 6</gml:posList></gml:LineString></gml:curveMember></gml:CompositeCurve>", "MULTILINESTRING ((1 2, 3 4), (3 4, 5 6))")]
         [InlineData("<gml:Box><gml:coordinates>1,2 3,4</gml:coordinates></gml:Box>", "POLYGON ((1 2, 3 2, 3 4, 1 4, 1 2))")]
         [InlineData("<gml:Polygon><gml:outerBoundaryIs><gml:LinearRing><gml:coordinates>1,2 3,2 3,4 1,2</gml:coordinates></gml:LinearRing></gml:outerBoundaryIs></gml:Polygon>", "POLYGON ((1 2, 3 2, 3 4, 1 2))")]
         public void GetGeometryReadsEachGeometryType(string gml, string wkt)

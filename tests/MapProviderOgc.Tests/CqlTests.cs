@@ -31,6 +31,8 @@ namespace MapProviderOgc.Tests
             Assert.Equal(new[] { "PROPERTY", "COMPARISON", "VALUE", "LOGICAL", "LPAREN", "PROPERTY", "COMPARISON", "VALUE", "LOGICAL", "PROPERTY", "IN", "LPAREN", "VALUE", "RPAREN", "RPAREN" },
                          tokens.Select(t => t.Type));
             Assert.Equal(new[] { "name", "LIKE", "'Oak%'", "AND", "(", "area", ">=", "4.5" }, tokens.Take(8).Select(t => t.Value));
+            Assert.Equal(new[] { "notes", "=", "'x'", "OR", "Within_m", "=", "1", "AND", "NOT", "index", "=", "2" },
+                         new CqlParser.Tokenizer().Tokenize("notes = 'x' OR Within_m = 1 AND NOT index = 2").Select(t => t.Value));
 
             var error = Assert.Throws<ApplicationException>(() => new CqlParser.Tokenizer().Tokenize("a = = 1").ToArray());
             Assert.Equal("Cannot find a pattern for = 1", error.Message);
@@ -44,6 +46,8 @@ namespace MapProviderOgc.Tests
                          cql.BuildAst("a = 1 OR b = 2 ![ANDQUERY]! c = 3").Encode());
             Assert.Equal("AND(OR(=(a:PROPERTY, 1:VALUE):COMPARISON, =(b:PROPERTY, 2:VALUE):COMPARISON):LOGICAL, =(c:PROPERTY, 3:VALUE):COMPARISON):LOGICAL",
                          cql.BuildAst("(a = 1 OR b = 2) AND c = 3").Encode());
+            Assert.Equal("or(=(a:PROPERTY, 1:VALUE):COMPARISON, and(=(b:PROPERTY, 2:VALUE):COMPARISON, =(c:PROPERTY, 3:VALUE):COMPARISON):LOGICAL):LOGICAL",
+                         cql.BuildAst("a = 1 or b = 2 and c = 3").Encode());
         }
 
         [Theory]
@@ -64,9 +68,14 @@ namespace MapProviderOgc.Tests
             Assert.Equal("<Filter><PropertyIsLike wildCard=\"%\" singleChar=\"#\" escapeChar=\"!\" escape=\"!\"><PropertyName>name</PropertyName><Literal>Oak%</Literal></PropertyIsLike></Filter>",
                          Parse("name LIKE 'Oak%'"));
             Assert.Equal("<Filter><Or>" + Equal("zone", "R1") + Equal("zone", "C2") + "</Or></Filter>", Parse("zone IN ('R1', 'C2')"));
+            Assert.Equal("<Filter><And><PropertyIsGreaterThan><PropertyName>area</PropertyName><Literal>4</Literal></PropertyIsGreaterThan><Or>" + Equal("zone", "R1") + Equal("zone", "C2") + "</Or></And></Filter>",
+                         Parse("zone IN ('R1', 'C2') AND area > 4"));
             Assert.Equal("<Filter><PropertyIsBetween><PropertyName>area</PropertyName><LowerBoundary><Literal>4</Literal></LowerBoundary><UpperBoundary><Literal>9</Literal></UpperBoundary></PropertyIsBetween></Filter>",
                          Parse("area BETWEEN 4 AND 9"));
             Assert.Equal("<Filter><And><Not>" + Equal("b", "2") + "</Not>" + Equal("a", "1") + "</And></Filter>", Parse("a = 1 AND NOT (b = 2)"));
+            Assert.Equal("<Filter><And>" + Equal("b", "2") + "<Not>" + Equal("a", "1") + "</Not></And></Filter>", Parse("NOT (a = 1) AND b = 2"));
+            Assert.Equal("<Filter><Or>" + Equal("b", "2") + "<PropertyIsBetween><PropertyName>area</PropertyName><LowerBoundary><Literal>4</Literal></LowerBoundary><UpperBoundary><Literal>9</Literal></UpperBoundary></PropertyIsBetween></Or></Filter>",
+                         Parse("area BETWEEN 4 AND 9 OR b = 2"));
             Assert.Equal("<Filter><And>" + Equal("c", "3") + "<Or>" + Equal("b", "2") + Equal("a", "1") + "</Or></And></Filter>", Parse("(a = 1 OR b = 2) AND c = 3"));
         }
     }

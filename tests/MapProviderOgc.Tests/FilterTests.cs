@@ -43,6 +43,7 @@ namespace MapProviderOgc.Tests
             Assert.Equal("<Filter><Equals><PropertyName>msGeometry</PropertyName><Point srsName=\"EPSG:4326\"><coordinates>1.5,2</coordinates></Point></Equals></Filter>",
                          Xml(V110.PropertyPointFilter(Parcels, new[] { 1.5, 2 })));
             Assert.Equal("<Filter><FeatureId fid=\"parcels.1\" /></Filter>", Xml(V100.FeatureFilter("parcels.1")));
+            Assert.Equal("<Filter><FeatureId fid=\"parcels.1\" /></Filter>", Xml(new FeatureIdFilter100("parcels.1")));
         }
 
         [Fact]

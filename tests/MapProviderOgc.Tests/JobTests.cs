@@ -1,7 +1,9 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using Welririx.GIS;
 using Welririx.GIS.MapProvider;
@@ -131,6 +133,7 @@ namespace MapProviderOgc.Tests
                 Assert.Equal(new[] { "Oak Lot", "Oak Park" }, Local.Names(provider, Queries.Filtered));
                 Assert.Equal(new[] { "H-1", "H-2" }, Local.Names(provider, Queries.Buffer, out result));
                 Assert.Equal(MapFeatureType.Polygon, result.Overlays.Single().FeatureType);
+                Assert.DoesNotContain(result.ResultFeatures[0].Fields, f => f.Name == "boundedBy");
             }
         }
 
@@ -143,6 +146,8 @@ namespace MapProviderOgc.Tests
                 Assert.Equal(new[] { "H-2", "H-3" }, Local.Names(provider, Queries.Hydrants("<WhereClause>compkey BETWEEN 202 AND 210</WhereClause>")));
                 Assert.Equal(new[] { "H-3" }, Local.Names(provider, Queries.Hydrants("<WhereClause>compkey &gt; 201 AND NOT (name = 'H-2')</WhereClause>")));
                 Assert.Equal(new[] { "H-1", "H-3" }, Local.Names(provider, Queries.Hydrants("<WhereClause>name IN ('H-1', 'H-3', 'H-9')</WhereClause>")));
+                Assert.Equal(new[] { "H-1", "H-2" }, Local.Names(provider, Queries.Hydrants("<WhereClause>name = 'H-1' or compkey BETWEEN 202 AND 210 and NOT (status = 'active')</WhereClause>")));
+                Assert.Equal(new[] { "H-3" }, Local.Names(provider, Queries.Hydrants("<WhereClause>status = 'active' AND name IN ('H-2', 'H-3')</WhereClause>")));
                 Assert.Equal(new[] { "H-2", "H-3" }, Local.Names(provider, Queries.Hydrants("<FeatureFilters><Field Name=\"FID\" FieldType=\"Feature\">hydrants.3</Field><Field Name=\"status\">inactive</Field></FeatureFilters>")));
 
                 var error = Assert.Throws<ApplicationException>(() => Local.Names(provider, Queries.Hydrants("<WhereClause>name = = 'H-1'</WhereClause>")));
@@ -180,6 +185,30 @@ namespace MapProviderOgc.Tests
                 Assert.Equal("<WMS_Capabilities_URL>" + Local.Url + "SERVICE=WMS&amp;REQUEST=GetCapabilities&amp;VERSION=1.1.1&amp;</WMS_Capabilities_URL>"
                              + "<WFS_Capabilities_URL>" + Local.Url + "SERVICE=WFS&amp;REQUEST=GetCapabilities&amp;VERSION=1.0.0&amp;</WFS_Capabilities_URL>", help.OtherInfo);
                 Assert.Equal(new[] { -100.01, 39.99, -99.94, 40.06 }, new[] { help.FullExtent.Min.X, help.FullExtent.Min.Y, help.FullExtent.Max.X, help.FullExtent.Max.Y });
+            }
+        }
+
+        [Fact]
+        public void InitGetFeaturesAndGetConfigHelpReadTheServersNumbersUnderACommaDecimalCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var provider = Local.Provider())
+                {
+                    Assert.Equal("<FULLEXTENT minx=\"-100\" miny=\"40\" maxx=\"-99.95\" maxy=\"40.05\" />", Cache(provider).Element("FULLEXTENT").ToString());
+                    MapQuery result;
+                    Local.Names(provider, Queries.Point, out result);
+                    MapPoint hydrant = ((System.Collections.Generic.List<MapPoint>)result.ResultFeatures[0].Fields.Single(f => f.Name == "msGeometry").FieldValue)[0];
+                    Assert.Equal(new[] { -99.96, 40.01 }, new[] { hydrant.X, hydrant.Y });
+                    MapExtent extent = provider.GetConfigHelp().FullExtent;
+                    Assert.Equal(new[] { -100.01, 39.99, -99.94, 40.06 }, new[] { extent.Min.X, extent.Min.Y, extent.Max.X, extent.Max.Y });
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 

@@ -17,7 +17,7 @@ namespace MapProviderOgc.Tests
         public const string Filtered = "<MapQuery QueryType=\"Filtered\"><WhereClause>zone = 'R1' AND name LIKE 'Oak%'</WhereClause>" + Parcels
             + "<FeatureFilters><Field Name=\"fid\" FieldType=\"Feature\">parcels.1</Field><Field Name=\"name\">Oak Park</Field></FeatureFilters></MapQuery>";
 
-        public const string Buffer = "<MapQuery QueryType=\"Buffer\" BufferDistance=\"0.02\"><FeatureDataset Name=\"hydrants\" GeometryField=\"msGeometry\" />"
+        public const string Buffer = "<MapQuery QueryType=\"Buffer\" BufferDistance=\"0.02\"><FeatureDataset Name=\"hydrants\" GeometryField=\"msGeometry\" /><ExcludeFields><Field>gml:boundedBy</Field></ExcludeFields>"
             + "<Overlays><Overlay><Point x=\"-99.975\" y=\"40.01\" /></Overlay></Overlays></MapQuery>";
 
         public static string Hydrants(string filters, string dataFilter = "")

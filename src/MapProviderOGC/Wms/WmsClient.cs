@@ -109,7 +109,7 @@ namespace Dorveren.GIS.OGC.Wms
 				Name = _wmsXPath.GetText("Layer/Name", xmlLayer, _nsmgr),
 				Title = _wmsXPath.GetText("Layer/Title", xmlLayer, _nsmgr),
 				CRS = _wmsXPath.GetValues("Layer/SRS", xmlLayer, _nsmgr).ToArray(),
-				BoundingBox = _wmsXPath.GetValues("Layer/BBOX", xmlLayer, _nsmgr).Select(double.Parse).ToArray()
+				BoundingBox = _wmsXPath.GetValues("Layer/BBOX", xmlLayer, _nsmgr).Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray()
 			};
 			string legendUrl = _wmsXPath.GetText("Layer/Style", xmlLayer, _nsmgr);
 			if (!string.IsNullOrEmpty(legendUrl))
@@ -421,10 +421,12 @@ namespace Dorveren.GIS.OGC.Wms
 		public class WmsMapInfo
 		{
 			private readonly Image _image;
+			private readonly MemoryStream _stream = new MemoryStream();    // GDI+ reads the image from it for the image's lifetime
 
 			internal WmsMapInfo(Stream response)
 			{
-				_image = Image.FromStream(response);
+				response.CopyTo(_stream);
+				_image = Image.FromStream(_stream);
 			}
 
 			public void Save(string fileName)

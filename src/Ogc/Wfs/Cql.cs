@@ -175,7 +175,7 @@ namespace Dorveren.GIS.OGC.Wfs
 
         protected override void ToXml(XmlWriter xw)
         {
-            xw.WriteStartElement("FeatureID");
+            xw.WriteStartElement("FeatureId", OGC);
             xw.WriteAttributeString("fid", Args[0]);
             xw.WriteEndElement();
         }

@@ -44,16 +44,16 @@ namespace MapProviderOgc.OGC.Wfs
             private readonly Dictionary<string, PatternMatch> _patterns = new Dictionary<string, PatternMatch>
             {
                 {"PROPERTY", s => Regex.Match(s, @"^[_a-zA-Z]\w*")},
-                {"COMPARISON", s => Regex.Match(s, @"^(=|<>|<=|<|>=|>|LIKE)", RegexOptions.IgnoreCase)},
+                {"COMPARISON", s => Regex.Match(s, @"^(=|<>|<=|<|>=|>|LIKE\b)", RegexOptions.IgnoreCase)},
                 {"COMMA", s => Regex.Match(s, "^,")},
-                {"LOGICAL", s => Regex.Match(s, @"^(AND|OR)", RegexOptions.IgnoreCase)},
+                {"LOGICAL", s => Regex.Match(s, @"^(AND|OR)\b", RegexOptions.IgnoreCase)},
                 {"VALUE", s => Regex.Match(s, @"^('[^']*'|\d+(\.\d*)?|\.\d+)", RegexOptions.IgnoreCase)},
                 {"LPAREN", s => Regex.Match(s, @"^\(")},
                 {"RPAREN", s => Regex.Match(s, @"^\)")},
-                {"SPATIAL", s => Regex.Match(s, @"^(BBOX|INTERSECTS|DWITHIN|WITHIN|CONTAINS)", RegexOptions.IgnoreCase)},
-                {"NOT", s => Regex.Match(s, "^NOT", RegexOptions.IgnoreCase)},
-                {"BETWEEN", s => Regex.Match(s, @"^BETWEEN", RegexOptions.IgnoreCase)},
-                {"IN", s => Regex.Match(s, @"^IN", RegexOptions.IgnoreCase)},
+                {"SPATIAL", s => Regex.Match(s, @"^(BBOX|INTERSECTS|DWITHIN|WITHIN|CONTAINS)\b", RegexOptions.IgnoreCase)},
+                {"NOT", s => Regex.Match(s, @"^NOT\b", RegexOptions.IgnoreCase)},
+                {"BETWEEN", s => Regex.Match(s, @"^BETWEEN\b", RegexOptions.IgnoreCase)},
+                {"IN", s => Regex.Match(s, @"^IN\b", RegexOptions.IgnoreCase)},
                 {"END", s => Regex.Match(s, @"^\s*$")}
             };
 
@@ -139,7 +139,7 @@ namespace MapProviderOgc.OGC.Wfs
                 return prec;
             }
 
-            private readonly IDictionary<string, int> _precedence = new Dictionary<string, int>();
+            private readonly IDictionary<string, int> _precedence = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
             public CqlAst()
             {
@@ -148,6 +148,8 @@ namespace MapProviderOgc.OGC.Wfs
                 _precedence.Add("COMPARISON", 10);
                 _precedence.Add("AND", 1);
                 _precedence.Add("OR", 2);
+                _precedence.Add("NOT", 6);      // type and value each count: NOT 12, BETWEEN 10, so AND and OR take them
+                _precedence.Add("BETWEEN", 5);
             }
 
             public Ast BuildAst(string expression)
@@ -176,6 +178,8 @@ namespace MapProviderOgc.OGC.Wfs
                         case "BETWEEN":
                         case "LOGICAL":
                             var op = GetPrecedence(token);
+                            if (token.Type == "LOGICAL" && stack.Any() && stack.First().Type == "BETWEEN")
+                                op = 0;     // BETWEEN's own AND waits above it for the next operator
                             while (stack.Any() && GetPrecedence(stack.First()) <= op)
                             {
                                 output.Push(stack.Pop());
@@ -194,7 +198,7 @@ namespace MapProviderOgc.OGC.Wfs
                                 output.Push(stack.Pop());
                             }
                             stack.Pop();
-                            if (stack.Any() && stack.First().Type == "SPATIAL")
+                            if (stack.Any() && (stack.First().Type == "SPATIAL" || stack.First().Type == "IN"))
                             {
                                 output.Push(stack.Pop());
                             }
@@ -238,10 +242,11 @@ namespace MapProviderOgc.OGC.Wfs
                         return between;
                     case "IN":
                         var inn = new Ast {Token = token};
-                        while (postfix.Any())
+                        while (postfix.Peek().Type == "VALUE")
                         {
                             inn.Ops.Add(BuildTree(postfix));
                         }
+                        inn.Ops.Add(BuildTree(postfix));    // the property
                         return inn;
                     case "COMPARISON":
                         var comparison = new Ast {Token = token};

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -369,10 +370,10 @@ namespace Welririx.GIS
                 if (0 < fullExtent.Length)
                 {
                     mapConfigHelp.FullExtent = new MapExtent(
-                        Double.MaxValue.ToString("r"),
-                        Double.MaxValue.ToString("r"),
-                        Double.MinValue.ToString("r"),
-                        Double.MinValue.ToString("r"));
+                        Double.MaxValue.ToString("r", CultureInfo.InvariantCulture),
+                        Double.MaxValue.ToString("r", CultureInfo.InvariantCulture),
+                        Double.MinValue.ToString("r", CultureInfo.InvariantCulture),
+                        Double.MinValue.ToString("r", CultureInfo.InvariantCulture));
 
                     foreach (var n in fullExtent)
                     {
@@ -534,6 +535,7 @@ namespace Welririx.GIS
                     QueryType = MapQueryType.DataMemberPolygon,
                     FeatureDataset = query.FeatureDataset,
                     GetFields = query.GetFields,
+                    ExcludeFields = query.ExcludeFields,
                     MaxFeatureCount = query.MaxFeatureCount
                 };
                 subQuery.Overlays.Add(overlay);
@@ -756,7 +758,7 @@ namespace Welririx.GIS
             
             // Extract Extent information
             string extents = _cache.WfsHelper.GetValue("BBOX");
-            double[] fullExtent = extents.Split(',').Select(double.Parse).ToArray();
+            double[] fullExtent = extents.Split(',').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
             _cache.FullExtent = new MapExtent(fullExtent[0], fullExtent[1], fullExtent[2], fullExtent[3]);
             var extentPoints = fullExtent.Where((a, b) => 0 == b%2).Zip(fullExtent.Where((a, b) => 1 == b%2), (a, b) => new MapPoint(a, b));
             _cache.FullExtent.IncludePoints(extentPoints.ToList());

@@ -429,19 +429,19 @@ namespace Dorveren.GIS.OGC.Wfs
 				return null;
 
 			XName type = shapeNode.Name;
-			XElement coordinates = shapeNode.XPathSelectElement("//gml:coordinates", _nsmgr) ??
-				shapeNode.XPathSelectElement("//gml:pos", _nsmgr) ??
-				shapeNode.XPathSelectElement("//gml:posList", _nsmgr);
+			XElement coordinates = shapeNode.XPathSelectElement(".//gml:coordinates", _nsmgr) ??
+				shapeNode.XPathSelectElement(".//gml:pos", _nsmgr) ??
+				shapeNode.XPathSelectElement(".//gml:posList", _nsmgr);
 
 			double[] oValues;
 			if (coordinates != null)
-				oValues = coordinates.Value.Split(" ,\r\n\t".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Select(Double.Parse).ToArray();
+				oValues = coordinates.Value.Split(" ,\r\n\t".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Select(s => Double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
 			else
 			{
-				coordinates = shapeNode.XPathSelectElement("//gml:coord", _nsmgr);
+				coordinates = shapeNode.XPathSelectElement(".//gml:coord", _nsmgr);
 				oValues = new[] {
-                    Double.Parse(coordinates.XPathSelectElement("gml:X", _nsmgr).Value),
-                    Double.Parse(coordinates.XPathSelectElement("gml:Y", _nsmgr).Value)};
+                    Double.Parse(coordinates.XPathSelectElement("gml:X", _nsmgr).Value, CultureInfo.InvariantCulture),
+                    Double.Parse(coordinates.XPathSelectElement("gml:Y", _nsmgr).Value, CultureInfo.InvariantCulture)};
 			}
 			Coordinate[] oCoords = oValues.Where((a, b) => 0 == b % 2)
                                     .Zip(oValues.Where((a, b) => 1 == b % 2), (x, y) => new Coordinate(x, y))
@@ -455,7 +455,7 @@ namespace Dorveren.GIS.OGC.Wfs
 					var oFactory = new PrecisionModel();
 					var oParams = new BufferParameters();
 					var oBuilder = new OffsetCurveBuilder(oFactory, oParams);
-					var oCurve = oBuilder.GetLineCurve(oCoords.ToArray(), 0);
+					var oCurve = oBuilder.GetLineCurve(oCoords.ToArray(), 0) ?? oCoords.ToArray();   // a zero offset gives no curve: the points are the line
 					return new LineString(oCurve);
 				case "curveMember":
 					return shapeNode.Elements().Select(GetGeometry).FirstOrDefault();       //HACK: need to handle multiple segments correctly
@@ -726,8 +726,8 @@ namespace Dorveren.GIS.OGC.Wfs
 				string[] flushedBounds = client.GetValue("ENVELOPE", response).Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 				Bounds = flushedBounds.Select((n) => {
 					double d;
-					if (Double.TryParse(n, out d)) return d;
-					return double.MaxValue.ToString().Equals(n) ? double.MaxValue : double.MinValue;
+					if (Double.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return d;
+					return double.MaxValue.ToString(CultureInfo.InvariantCulture).Equals(n) ? double.MaxValue : double.MinValue;
 				}).ToArray();
 
 				Features = new List<IDictionary<string, string>>();
