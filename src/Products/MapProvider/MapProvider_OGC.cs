@@ -370,10 +370,10 @@ namespace Welririx.GIS
                 if (0 < fullExtent.Length)
                 {
                     mapConfigHelp.FullExtent = new MapExtent(
-                        Double.MaxValue.ToString("r", CultureInfo.InvariantCulture),
-                        Double.MaxValue.ToString("r", CultureInfo.InvariantCulture),
-                        Double.MinValue.ToString("r", CultureInfo.InvariantCulture),
-                        Double.MinValue.ToString("r", CultureInfo.InvariantCulture));
+                        Double.MaxValue,
+                        Double.MaxValue,
+                        Double.MinValue,
+                        Double.MinValue);
 
                     foreach (var n in fullExtent)
                     {
