@@ -160,7 +160,7 @@ namespace Dorveren.GIS.OGC.Wfs
             }
             public override IFilter Parse(string clause)
             {
-                FilterParse100 parser = new FilterParse100(clause);
+                FilterParser100 parser = new FilterParser100(clause);
                 return parser.Parse(this);
             }
         }

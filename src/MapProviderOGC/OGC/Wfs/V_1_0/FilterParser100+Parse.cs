@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace Dorveren.GIS.OGC.Wfs
 {
-    internal partial class FilterParse100
+    internal partial class FilterParser100
     {
         /// <summary>
         /// parses the CQL clause into a filter using the given WFS Filter Factory

@@ -9,7 +9,7 @@ namespace Dorveren.GIS.OGC.Wfs
     /// cql as found http://portal.opengeospatial.org/files/?artifact_id=20036
     ///     (although this references the retired Simple Features OGC spec)
     /// </summary>
-    internal partial class FilterParse100 : OgcFilterBase
+    internal partial class FilterParser100 : OgcFilterBase
     {
         private readonly IDictionary<string, bool> _features; // set of features that are implemented directly on the server
 
@@ -17,7 +17,7 @@ namespace Dorveren.GIS.OGC.Wfs
         /// Create a filter from a CQL clause
         /// </summary>
         /// <param name="clause">CQL_FILTER content</param>
-        public FilterParse100(string clause)
+        public FilterParser100(string clause)
             : base(new [] {clause})
         {
             _features = new Dictionary<string, bool>();
