@@ -63,31 +63,31 @@ namespace Dorveren.GIS.OGC
         }
 
         /// <remarks>internal for unit tests</remarks>
-        internal static void SetCredentials(WebRequest protocol, ICredentials credentials )
+        internal static void SetCredentials(WebRequest request, ICredentials credentials )
         {
-            protocol.UseDefaultCredentials = (null == credentials);
-            protocol.Credentials = credentials;
+            request.UseDefaultCredentials = (null == credentials);
+            request.Credentials = credentials;
         }
 
         public string SendWebRequest(string url, byte[] requestData)
         {
             Trace.WriteLine("POST URL: " + url, "OGC");
-            WebRequest protocol = WebRequest.Create(url);
-            SetCredentials(protocol, this.Credentials);
+            WebRequest request = WebRequest.Create(url);
+            SetCredentials(request, this.Credentials);
 
             // WFS request must be a HTTP Post
-            protocol.Method = "POST";
-            protocol.ContentType = "text/xml";
-            protocol.ContentLength = requestData.Length;
+            request.Method = "POST";
+            request.ContentType = "text/xml";
+            request.ContentLength = requestData.Length;
 
-            using (var requestStream = protocol.GetRequestStream())
+            using (var requestStream = request.GetRequestStream())
             {
                 //write the body of request to requestStream
                 requestStream.Write(requestData, 0, requestData.Length);
                 requestStream.Close();
             }
 
-            using (var response = protocol.GetResponse())
+            using (var response = request.GetResponse())
             {
                 using (var responseStream = response.GetResponseStream())
                 {
@@ -105,10 +105,10 @@ namespace Dorveren.GIS.OGC
         {
             Trace.WriteLine("GET URL: " + url, "OGC");
 
-            WebRequest campaign = WebRequest.Create(url);
-            SetCredentials(campaign, this.Credentials);
-            campaign.Timeout = TimeOut;
-            WebResponse capResponse = campaign.GetResponse();
+            WebRequest request = WebRequest.Create(url);
+            SetCredentials(request, this.Credentials);
+            request.Timeout = TimeOut;
+            WebResponse capResponse = request.GetResponse();
             using (Stream capStream = capResponse.GetResponseStream())
             {
                 XmlTextReader capReader = new XmlTextReader(url, capStream) { XmlResolver = null };
