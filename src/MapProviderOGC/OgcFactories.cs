@@ -361,12 +361,12 @@ namespace Dorveren.GIS.OGC.Wfs
                                          (n, nsmgr) =>
                          {
                              var lc = n.SelectSingleNode("ows:LowerCorner", nsmgr);
-                             var lower = getFirst(lc, nsmgr);
-                             var right = getSecond(lc, nsmgr);
+                             var minX = getFirst(lc, nsmgr);
+                             var minY = getSecond(lc, nsmgr);
                              var up = n.SelectSingleNode("ows:UpperCorner", nsmgr);
-                             var upper = getFirst(up, nsmgr);
-                             var left = getSecond(up, nsmgr);
-                             return string.Format("{0},{1},{2},{3}", lower, right, upper, left);
+                             var maxX = getFirst(up, nsmgr);
+                             var maxY = getSecond(up, nsmgr);
+                             return string.Format("{0},{1},{2},{3}", minX, minY, maxX, maxY);
                          });
 
 
@@ -374,12 +374,12 @@ namespace Dorveren.GIS.OGC.Wfs
                          (n, nsmgr) =>
                              {
                                  var lc = n.SelectSingleNode("gml:lowerCorner", nsmgr);
-                                 var lower = getFirst(lc, nsmgr);
-                                 var right = getSecond(lc, nsmgr);
+                                 var minX = getFirst(lc, nsmgr);
+                                 var minY = getSecond(lc, nsmgr);
                                  var up = n.SelectSingleNode("gml:upperCorner", nsmgr);
-                                 var upper = getFirst(up, nsmgr);
-                                 var left = getSecond(up, nsmgr);
-                                 return string.Format("{0},{1},{2},{3}", lower, right, upper, left);
+                                 var maxX = getFirst(up, nsmgr);
+                                 var maxY = getSecond(up, nsmgr);
+                                 return string.Format("{0},{1},{2},{3}", minX, minY, maxX, maxY);
                              });
 
                 const string xpathComparisonOps = "ogc:Filter_Capabilities/ogc:Scalar_Capabilities/ogc:ComparisonOperators";
