@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Xml;
 
 namespace Dorveren.GIS.OGC.Wms
@@ -7,20 +8,16 @@ namespace Dorveren.GIS.OGC.Wms
 	{
 		internal static OgcXPath GetXPath(string version, string dialect)
 		{
-			string versionKey;
-			if ((versionKey = version) != null)
+			switch (version)
 			{
-				switch (versionKey)
-				{
-					case "1.0.0":
-						return new WmsXPath100(dialect);
-					case "1.1.0":
-						return new WmsXPath110(dialect);
-					case "1.1.1":
-						return new WmsXPath111(dialect);
-					case "1.3.0":
-						return new WmsXPath130(dialect);
-				}
+				case "1.0.0":
+					return new WmsXPath100(dialect);
+				case "1.1.0":
+					return new WmsXPath110(dialect);
+				case "1.1.1":
+					return new WmsXPath111(dialect);
+				case "1.3.0":
+					return new WmsXPath130(dialect);
 			}
 			throw new ApplicationException(string.Format("Unsupported WMS version: {0}", version));
 		}
@@ -40,14 +37,8 @@ namespace Dorveren.GIS.OGC.Wms
 					{
 						return null;
 					}
-					string text = "minx,miny,maxx,maxy";
-					string[] tags = text.Split(new[]
-					{
-						','
-					});
-					string[] values =
-						System.Linq.Enumerable.ToArray<string>(System.Linq.Enumerable.Select<string, string>(tags,
-										 tag => bboxNode.Attributes[tag].Value));
+					string[] tags = "minx,miny,maxx,maxy".Split(',');
+					string[] values = tags.Select(tag => bboxNode.Attributes[tag].Value).ToArray();
 					return string.Join(",", values);
 				};
 				Xpaths["Layer/Name"] = "sm:Name";
@@ -89,12 +80,8 @@ namespace Dorveren.GIS.OGC.Wms
 			{
 				PostProcessorHandler bboxPostProcessor = (n, nsmgr) =>
 				{
-					string text = "sm:westBoundLongitude,sm:southBoundLatitude,sm:eastBoundLongitude,sm:northBoundLatitude";
-					string[] tags = text.Split(new[]
-					{
-						','
-					});
-					var values = System.Linq.Enumerable.Select<string, string>(tags, tag => n.SelectSingleNode(tag, nsmgr).InnerText);
+					string[] tags = "sm:westBoundLongitude,sm:southBoundLatitude,sm:eastBoundLongitude,sm:northBoundLatitude".Split(',');
+					var values = tags.Select(tag => n.SelectSingleNode(tag, nsmgr).InnerText);
 					return string.Join(",", values);
 				};
 				Xpaths["Layer/SRS"] = "sm:CRS";
