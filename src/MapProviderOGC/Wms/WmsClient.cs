@@ -145,19 +145,15 @@ namespace Dorveren.GIS.OGC.Wms
 
 		private void ParseGetMapRequest(XmlNode xnGetMap)
 		{
-			string[] urls = GetValue("DCPType/Get", xnGetMap).Split(new char[]
-			{
-			','
-			});
+			string[] urls = GetValue("DCPType/Get", xnGetMap).Split(',');
 			var resources = new WmsOnlineResource[urls.Length];
 			for (int i = 0; i < urls.Length; i++)
 			{
-				var wmsOnlineResource = new WmsOnlineResource
+				resources[i] = new WmsOnlineResource
 				{
 					Type = "Get",
 					OnlineResource = urls[i]
 				};
-				resources[i] = wmsOnlineResource;
 			}
 			GetMapRequests = resources;
 		}
@@ -196,19 +192,19 @@ namespace Dorveren.GIS.OGC.Wms
 			{
 				throw new ApplicationException("GetLegendGraphic requires at least one LAYER");
 			}
-			var stringBuilder = new StringBuilder(GetValue("DCPType/Get", node));
+			var url = new StringBuilder(GetValue("DCPType/Get", node));
 			var size = new Size(16, 16);
 			BeginQuery(
-				stringBuilder, new Dictionary<string, string>
+				url, new Dictionary<string, string>
 				{
 				{ "SERVICE", "WMS" },
 				{ "REQUEST", "GetLegendGraphic" },
 				{ "VERSION", WmsVersion }
 				});
-			stringBuilder.AppendFormat(
+			url.AppendFormat(
 				"LAYER={0}&WIDTH={1}&HEIGHT={2}&FORMAT={3}&SLD_VERSION=1.1.0",
-				layers.First().Name, size.Width, size.Height, "image/" + "png");
-			return stringBuilder;
+				layers.First().Name, size.Width, size.Height, "image/png");
+			return url;
 		}
 
 		public StringBuilder GetMapInfoUrl(IEnumerable<WmsServerLayer> layers, Size size, double[] envelope,
@@ -216,17 +212,16 @@ namespace Dorveren.GIS.OGC.Wms
 		{
 			// The WMS spec mandates that layers be drawn from 'bottom' to 'top'.
 			WmsServerLayer[] orderedLayers = layers.Reverse().ToArray();
-			string value = GetValue("DCPType/Get", GetNode("GetMap"));
-			var stringBuilder = new StringBuilder(value);
+			var url = new StringBuilder(GetValue("DCPType/Get", GetNode("GetMap")));
 			BeginQuery(
-				stringBuilder,
+				url,
 				new Dictionary<string, string>
 				{
 				{ "SERVICE", "WMS" },
 				{ "REQUEST", "GetMap" },
 				{ "VERSION", WmsVersion }
 				});
-			stringBuilder.AppendFormat("WIDTH={0}&HEIGHT={1}&FORMAT=image/{2}&TRANSPARENT=TRUE",
+			url.AppendFormat("WIDTH={0}&HEIGHT={1}&FORMAT=image/{2}&TRANSPARENT=TRUE",
 				size.Width, size.Height, "png");
 			string[] coordinates = (from n in envelope
 								select n.ToString(CultureInfo.InvariantCulture)).ToArray();
@@ -257,11 +252,11 @@ namespace Dorveren.GIS.OGC.Wms
 					}
 					break;
 			}
-			stringBuilder.AppendFormat(format, coordinates[0], coordinates[1], coordinates[2],
+			url.AppendFormat(format, coordinates[0], coordinates[1], coordinates[2],
 				coordinates[3], crs);
-			stringBuilder.AppendFormat("&LAYERS={0}", string.Join(",", orderedLayers.Select(l => l.Name)));
-			stringBuilder.Append("&STYLES=");
-			return stringBuilder;
+			url.AppendFormat("&LAYERS={0}", string.Join(",", orderedLayers.Select(l => l.Name)));
+			url.Append("&STYLES=");
+			return url;
 		}
 
 		private bool MatchLayerToDataset(string[] datasets, WmsServerLayer layer)
@@ -281,9 +276,8 @@ namespace Dorveren.GIS.OGC.Wms
 		{
 			string[] ds = datasets.ToArray();
 			WmsServerLayer[] matchedLayers = Layer.ChildLayers.Where(l => MatchLayerToDataset(ds, l)).ToArray();
-			IEnumerable<WmsLayerStyle> source = matchedLayers.Where(l => null != l.Style).Select(l => l.Style);
-			IEnumerable<WmsStyleLegend> legends = source.Where(s => null != s.LegendUrl).Select(s =>
-			s.LegendUrl);
+			IEnumerable<WmsLayerStyle> styles = matchedLayers.Where(l => null != l.Style).Select(l => l.Style);
+			IEnumerable<WmsStyleLegend> legends = styles.Where(s => null != s.LegendUrl).Select(s => s.LegendUrl);
 			Image[] legendImages = legends.Select(url => GetMapInfo(url.OnlineResource.OnlineResource).AsImage()).ToArray();
 			int height;
 			Graphics graphics;
@@ -323,14 +317,14 @@ namespace Dorveren.GIS.OGC.Wms
 			WmsServerLayer[] legendLayers = matchedLayers.Where(l => null != l.Style && null != l.Style.LegendUrl).ToArray();
 			for (int j = 0; j < legendLayers.Length; j++)
 			{
-				string s = legendLayers[j].Title;
+				string title = legendLayers[j].Title;
 				Image layerImage = legendImages[j];
 				graphics.DrawImage(layerImage, new Point(10, top));
-				graphics.DrawString(s, textFont, textBrush, 10 + Math.Max(28, layerImage.Width), top);
+				graphics.DrawString(title, textFont, textBrush, 10 + Math.Max(28, layerImage.Width), top);
 				top += Math.Max(layerImage.Height, 24);
 			}
 			top += 10;
-			return top < legendImage.Height ? (Image)legendImage.Clone(new Rectangle(0, 0, legendImage.Width,
+			return top < legendImage.Height ? legendImage.Clone(new Rectangle(0, 0, legendImage.Width,
 				top), legendImage.PixelFormat) : legendImage;
 		}
 
