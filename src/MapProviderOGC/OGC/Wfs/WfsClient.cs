@@ -249,8 +249,7 @@ namespace Dorveren.GIS.OGC.Wfs
 		/// <returns>The WfsFeatureInfo.</returns>
         public WfsFeatureInfo GetFeatureInfo(XmlDocument info)
 		{
-            WfsFeatureInfo fInfo = new WfsFeatureInfo(this, info.DocumentElement);
-            return fInfo;
+            return new WfsFeatureInfo(this, info.DocumentElement);
 		}
 
         public WfsFeatureInfo GetFeatureInfo(string url)
@@ -261,8 +260,7 @@ namespace Dorveren.GIS.OGC.Wfs
             if (IsException(info))
                 ThrowException(info);
 
-            WfsFeatureInfo fInfo = new WfsFeatureInfo(this, info.DocumentElement);
-            return fInfo;
+            return new WfsFeatureInfo(this, info.DocumentElement);
         }   //  GetFeatureInfo
 
 		public StringBuilder GetFeatureInfoRequest(WfsFeatureTypeInfo featureTypeInfo, double[] boundingBox, IFilter filter, int maxFeatures = 1)
@@ -355,15 +353,15 @@ namespace Dorveren.GIS.OGC.Wfs
 		/// <summary>
 		/// The is exception.
 		/// </summary>
-		/// <param name="d">The d.</param>
+		/// <param name="doc">The doc.</param>
 		/// <returns>The is exception.</returns>
-		private bool IsException(XmlNode d)
+		private bool IsException(XmlNode doc)
 		{
-			if (d.SelectSingleNode("//ogc:ServiceExceptionReport", _nsmgr) != null)
+			if (doc.SelectSingleNode("//ogc:ServiceExceptionReport", _nsmgr) != null)
 				return true;
-			if (d.SelectSingleNode("//ows:ServiceExceptionReport", _nsmgr) != null)
+			if (doc.SelectSingleNode("//ows:ServiceExceptionReport", _nsmgr) != null)
 				return true;
-			if (d.SelectSingleNode("//ows:ExceptionReport", _nsmgr) != null)
+			if (doc.SelectSingleNode("//ows:ExceptionReport", _nsmgr) != null)
 				return true;
 			return false;
 		}   //  IsException
@@ -452,10 +450,10 @@ namespace Dorveren.GIS.OGC.Wfs
 				case "Point":
 					return new Point(oCoords.First());
 				case "Curve":
-					var oFactory = new PrecisionModel();
+					var oPrecisionModel = new PrecisionModel();
 					var oParams = new BufferParameters();
-					var oBuilder = new OffsetCurveBuilder(oFactory, oParams);
-					var oCurve = oBuilder.GetLineCurve(oCoords.ToArray(), 0) ?? oCoords.ToArray();   // a zero offset gives no curve: the points are the line
+					var oBuilder = new OffsetCurveBuilder(oPrecisionModel, oParams);
+					var oCurve = oBuilder.GetLineCurve(oCoords, 0) ?? oCoords;   // a zero offset gives no curve: the points are the line
 					return new LineString(oCurve);
 				case "curveMember":
 					return shapeNode.Elements().Select(GetGeometry).FirstOrDefault();       //HACK: need to handle multiple segments correctly
@@ -469,7 +467,7 @@ namespace Dorveren.GIS.OGC.Wfs
 				case "Surface":
 				case "MultiSurface":
 				case "CompositeSurface":    //Hack: way oversimplified
-					return new LineString(oCoords.ToArray());
+					return new LineString(oCoords);
 				case "Box":
 					var oOne = oCoords.First();
 					var oOther = oCoords.Skip(1).First();
@@ -477,7 +475,7 @@ namespace Dorveren.GIS.OGC.Wfs
 					return new Polygon(oOuterBox);
 				case "Polygon":
 				case "MultiPolygon": //Hack: Way oversimplified
-					var oOuterRing = new LinearRing(oCoords.ToArray());
+					var oOuterRing = new LinearRing(oCoords);
 					return new Polygon(oOuterRing);
 				default:
                     throw new ApplicationException(string.Format("Unknown Geometry Type: {0}", type));
