@@ -183,8 +183,8 @@ namespace Dorveren.GIS.OGC.Wfs
 
     internal class PropertyIsNullFilter100 : OgcFilterBase
     {
-        internal PropertyIsNullFilter100(string id)
-            : base(new[] { id })
+        internal PropertyIsNullFilter100(string propertyName)
+            : base(new[] { propertyName })
         {
         }
 
@@ -257,8 +257,7 @@ namespace Dorveren.GIS.OGC.Wfs
                 writer.WriteElementString("PropertyName", OGC, Args[0]);
             }
             writer.WriteStartElement("Polygon", GML);
-            var crs = Args[1];
-            writer.WriteAttributeString("srsName", crs);
+            writer.WriteAttributeString("srsName", Args[1]);
             writer.WriteStartElement("outerBoundaryIs", GML);
             writer.WriteStartElement("LinearRing", GML);
             writer.WriteElementString("coordinates", GML, Coordinates().ToString());
@@ -298,8 +297,7 @@ namespace Dorveren.GIS.OGC.Wfs
                 writer.WriteElementString("PropertyName", OGC, Args[0]);
             }
             writer.WriteStartElement("Polygon", GML);
-            var crs = Args[1];
-            writer.WriteAttributeString("srsName", crs);
+            writer.WriteAttributeString("srsName", Args[1]);
             writer.WriteStartElement("exterior", GML);
             writer.WriteStartElement("LinearRing", GML);
             writer.WriteElementString("posList", GML, PosList().ToString());

@@ -120,15 +120,15 @@ namespace MapProviderOgc.OGC.Wfs
 
         public class CqlAst
         {
-            private int GetPrecedence(Token value)
+            private int GetPrecedence(Token token)
             {
                 var prec = 0;
-                if (_precedence.ContainsKey(value.Type))
+                if (_precedence.ContainsKey(token.Type))
                 {
-                    prec += _precedence[value.Type];
-                    if (_precedence.ContainsKey(value.Value))
+                    prec += _precedence[token.Type];
+                    if (_precedence.ContainsKey(token.Value))
                     {
-                        prec += _precedence[value.Value];
+                        prec += _precedence[token.Value];
                     }
                 }
                 else
