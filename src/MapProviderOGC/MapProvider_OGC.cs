@@ -363,11 +363,11 @@ namespace Welririx.GIS
 
             {
                 // Full Extent
-                var fullExtent = (from n in GetAllLayers(wms.Layer) select n.BoundingBox into box
+                var boxes = (from n in GetAllLayers(wms.Layer) select n.BoundingBox into box
                     where 4 == box.Count()
                     select box).ToArray();
 
-                if (0 < fullExtent.Length)
+                if (0 < boxes.Length)
                 {
                     mapConfigHelp.FullExtent = new MapExtent(
                         Double.MaxValue,
@@ -375,7 +375,7 @@ namespace Welririx.GIS
                         Double.MinValue,
                         Double.MinValue);
 
-                    foreach (var n in fullExtent)
+                    foreach (var n in boxes)
                     {
                         mapConfigHelp.FullExtent.Min.X = Math.Min(mapConfigHelp.FullExtent.Min.X, n[0]);
                         mapConfigHelp.FullExtent.Min.Y = Math.Min(mapConfigHelp.FullExtent.Min.Y, n[1]);
@@ -552,19 +552,19 @@ namespace Welririx.GIS
         #region GetWhereClause
         private IFilter GetWhereClause(MapQuery query)
         {
-            MapDataset feature = query.QueryType == MapQueryType.Buffer ? query.BufferSource : query.FeatureDataset;
+            MapDataset dataset = query.QueryType == MapQueryType.Buffer ? query.BufferSource : query.FeatureDataset;
             List<IFilter> wherePropertyClauses = new List<IFilter>();
             List<IFilter> propertyClauses = new List<IFilter>();
 
-            WfsFilterFactory filter = _cache.WfsHelper.WfsFilter;
-            if (feature.DataFilterField != "")
+            WfsFilterFactory factory = _cache.WfsHelper.WfsFilter;
+            if (dataset.DataFilterField != "")
             {
-                wherePropertyClauses.Add(filter.PropertyIsEqualToFilter(feature.DataFilterField, feature.DataFilterValue));
+                wherePropertyClauses.Add(factory.PropertyIsEqualToFilter(dataset.DataFilterField, dataset.DataFilterValue));
             }
 
             if (!string.IsNullOrEmpty(query.WhereClause))
             {
-                wherePropertyClauses.Add(filter.Parse(query.WhereClause));
+                wherePropertyClauses.Add(factory.Parse(query.WhereClause));
             }
 
             if (query.FeatureFilters.Count > 0)
@@ -575,32 +575,32 @@ namespace Welririx.GIS
                         filterField.FieldType == MapFieldType.Feature &&
                         (filterField.Name.ToLower() == "fid" || filterField.Name.ToLower() == "featureid") )
                     {
-                        propertyClauses.Add(filter.FeatureFilter(filterField.FieldValue.ToString()));
+                        propertyClauses.Add(factory.FeatureFilter(filterField.FieldValue.ToString()));
                     }
                     else
                     {
-                        propertyClauses.Add(filter.PropertyIsEqualToFilter(filterField.Name, filterField.FieldValue.ToString()));
+                        propertyClauses.Add(factory.PropertyIsEqualToFilter(filterField.Name, filterField.FieldValue.ToString()));
                     }
                 }
             }
 
             if (1 <= propertyClauses.Count)
             {
-                wherePropertyClauses.Add(filter.FilterCollection(propertyClauses, "or"));
+                wherePropertyClauses.Add(factory.FilterCollection(propertyClauses, "or"));
             }
 
-            return filter.FilterCollection(wherePropertyClauses, "and");
+            return factory.FilterCollection(wherePropertyClauses, "and");
         }
         #endregion
 
         #region GetGeometryClause
-        private IFilter GetGeometryClause(MapQuery query, MapQueryType geometryType, bool reverseLatLon)
+        private IFilter GetGeometryClause(MapQuery query, MapQueryType queryType, bool reverseLatLon)
         {
             IFilter filter;
 
             WfsFeatureTypeInfo featureType = new WfsFeatureTypeInfo(query.FeatureDataset.GeometryField, query.FeatureDataset.GeometryField, _cache.Srs);
       
-            switch (geometryType)
+            switch (queryType)
             {
                 case MapQueryType.Extents:
                 {
@@ -650,7 +650,7 @@ namespace Welririx.GIS
                     filter = new FilterCollection100(new IFilter[] {}, FilterCollection100.JunctorEnum.And);
                     break;
                 default:
-                    throw new ApplicationException(String.Format("{0} is not supported. Call ProcessGetBufferFeatures() method.", geometryType));
+                    throw new ApplicationException(String.Format("{0} is not supported. Call ProcessGetBufferFeatures() method.", queryType));
             }
 
             return filter;
