@@ -231,8 +231,7 @@ namespace Dorveren.GIS.OGC.Wfs
                 Register("BBOX", "wfs:FeatureTypeList/wfs:FeatureType/wfs:LatLongBoundingBox", 
                     (n, nsmgr) =>
                 {
-                    const string td = "@minx,@miny,@maxx,@maxy";
-                    var tags = td.Split(',');
+                    var tags = "@minx,@miny,@maxx,@maxy".Split(',');
                     var values = tags.Select(tag => n.SelectSingleNode(tag).InnerText).ToArray();
                     return string.Join(",", values);
                 });
@@ -264,8 +263,8 @@ namespace Dorveren.GIS.OGC.Wfs
                                  List<string> ops = new List<string>();
                                  foreach (XmlNode node in n.ChildNodes)
                                  {
-                                     var xlocalName = node.LocalName;
-                                     if (xlocalName == "Simple_Comparisons")
+                                     var localName = node.LocalName;
+                                     if (localName == "Simple_Comparisons")
                                      {
                                          ops.Add("LessThan");
                                          ops.Add("GreaterThan");
@@ -276,7 +275,7 @@ namespace Dorveren.GIS.OGC.Wfs
                                      }
                                      else
                                      {
-                                         ops.Add(xlocalName);
+                                         ops.Add(localName);
                                      }
                                  }
                                  return string.Join(",", ops.ToArray());
