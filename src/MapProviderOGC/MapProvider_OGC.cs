@@ -55,7 +55,7 @@ namespace Welririx.GIS
                 if (File.Exists(_cacheFile))
                 {
                     FileInfo cache = new FileInfo(_cacheFile);
-                    if ((DateTime.Now - cache.CreationTime).TotalMinutes < cacheTime)
+                    if ((DateTime.Now - cache.LastWriteTime).TotalMinutes < cacheTime)
                         ret = true;
                 }
                

@@ -55,7 +55,7 @@ namespace Welririx.GIS
             WFSVersion = XmlUtils.ExtractAttributeValueAsString(xDoc, "ServerConfig_OGC.Init", null, "wfsversion", false,
                                                                 "1.0.0");
             WFSLatLon = XmlUtils.ExtractAttributeValueAsBool(xDoc, "ServerConfig_OGC.Init", null, "wfslatlon", "1");
-            CacheTime = XmlUtils.ExtractAttributeValueAsInt(xDoc, "ServerConfig_OGC.Init", null, "cachetime", false, 0);
+            CacheTime = XmlUtils.ExtractAttributeValueAsInt(xDoc, "ServerConfig_OGC.Init", null, "cachetime", false, CacheTime);
             Srs = XmlUtils.ExtractAttributeValueAsString(xDoc, "ServerConfig_OGC.Init", null, "srs", false, null);
             Dialect = XmlUtils.ExtractAttributeValueAsString(xDoc, "ServerConfig_OGC.Init", null, "dialect", false, null);
             Credentials = ReadCredentials(xDoc);
@@ -66,9 +66,9 @@ namespace Welririx.GIS
                        f = node.GetAttribute("wfs");
                 if (string.IsNullOrWhiteSpace(f))
                     f = id;
-                else if (string.IsNullOrWhiteSpace(w))
+                if (string.IsNullOrWhiteSpace(w))
                     w = id;
-                else if (string.IsNullOrWhiteSpace(id))
+                if (string.IsNullOrWhiteSpace(id))
                     id = f;
                 featureMapping.Add(id, new FeatureMapping(w, f));
             }

@@ -44,7 +44,7 @@ namespace MapProviderOgc.Tests
         {
             ServerConfig_OGC config = Config("<Service wms=\"m\" wfs=\"f\" wfslatlon=\"0\"/>");
             Assert.Equal(new[] { "m", "1.1.0", "f", "1.0.0" }, new[] { config.WMS, config.WMSVersion, config.WFS, config.WFSVersion });
-            Assert.Equal(0, config.CacheTime);
+            Assert.Equal(1440, config.CacheTime);
             Assert.False(config.WFSLatLon);
             Assert.Null(config.Credentials);
 

@@ -283,7 +283,7 @@ namespace Dorveren.GIS.OGC.Wms
 			Graphics graphics;
 			if (legendImages.Length == 0)
 			{
-				if (GetNode("GetLegendGraphic") != null)
+				if (GetNode("GetLegendGraphic") != null && matchedLayers.Any())
 				{
 					string legendGraphicUrl = GetLegendGraphicUrl(matchedLayers).ToString();
 					return GetLegendGraphic(legendGraphicUrl).AsImage();

@@ -38,7 +38,8 @@ namespace MapProviderOgc.OGC.Wfs
                 {"VALUE", new List<string> {"LOGICAL", "COMMA", "RPAREN", "END"}},
                 {"SPATIAL", new List<string> {"LPAREN"}},
                 {"LOGICAL", new List<string> {"NOT", "SPATIAL", "PROPERTY", "VALUE", "LPAREN"}},
-                {"NOT", new List<string> {"IN", "PROPERTY", "LPAREN"}}
+                {"NOT", new List<string> {"IN", "PROPERTY", "LPAREN"}},
+                {"END", new List<string>()}
             };
 
             private readonly Dictionary<string, PatternMatch> _patterns = new Dictionary<string, PatternMatch>

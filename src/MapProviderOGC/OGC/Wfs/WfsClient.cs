@@ -742,11 +742,11 @@ namespace Dorveren.GIS.OGC.Wfs
 				foreach (XmlElement featureMember in featureNodes)
 				{
 					var columns = new Dictionary<string, string>();
-					Features.Add(columns);
 
 					var feature = featureMember.FirstChild;
 					if (null == feature)
-						break;
+						continue;
+					Features.Add(columns);
 
 					if (feature.Attributes != null)
 					{
